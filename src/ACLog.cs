@@ -330,7 +330,7 @@ namespace SatTrack
             }
             else
             {
-                setFieldACLog("FREQUENCY", frequencyUplinkMhz.ToString("F6"));
+                setFieldACLog("FREQUENCY", frequencyUplinkMhz.ToString("F6").Replace(',', '.'));
                 // Outside these ranges no BAND update is sent, so ACLog keeps whatever the field
                 // held.
                 if ((frequencyUplinkMhz >= 28) && (frequencyUplinkMhz <= 30)) setFieldACLog("BAND", "10");

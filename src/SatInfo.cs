@@ -69,6 +69,7 @@ namespace SatTrack
 
         public void loadTransponders(string filename)
         {
+            new Transponder().importTransponderJSon(filename, GetName());
         }
 
         /// <summary>

@@ -8,7 +8,7 @@ namespace SatTrack.RadioInterface {
     /// manual tuning. The virtual methods return fixed values until a driver overrides them.
     /// </summary>
     public class radioInterface {
-        public enum radioMode { LSB, USB, CW, FM, LSBD, USBD, FMD, DV, NotDefined }; // DV is only used for IC9100
+        public enum radioMode { LSB, USB, CW, FM, LSBD, USBD, FMD, DV, NotDefined, Auto }; // DV is only used for IC9100
         public enum radioVFO { Main, Sub, VFOA, VFOB, unknown };
 
         public bool debug = false;
@@ -219,7 +219,7 @@ namespace SatTrack.RadioInterface {
                             // Detect external downlink change
                             if (lastRXFrequency != mainVFOFrequency) {
                                 lastRXFrequency = mainVFOFrequency;
-                                satDownlinkFrequency = mainVFOFrequency - downlinkDoppler;
+                                satDownlinkFrequency = mainVFOFrequency + downlinkDoppler;
                             } else {
                                 if (isSplit) {
                                     satDownlinkFrequency = transponderDownlinkFrequency;
@@ -230,8 +230,8 @@ namespace SatTrack.RadioInterface {
                                 // with a threshold of 50, moving from 145,900,000 to 145,900,040
                                 // sends nothing.
                                 if (sendUpdatesToRadio &&
-                                Math.Abs(lastRXFrequency - (satDownlinkFrequency + downlinkDoppler)) > maxFrequencyDelta) {
-                                    lastRXFrequency = satDownlinkFrequency + downlinkDoppler;
+                                Math.Abs(lastRXFrequency - (satDownlinkFrequency - downlinkDoppler)) > maxFrequencyDelta) {
+                                    lastRXFrequency = satDownlinkFrequency - downlinkDoppler;
                                     Console.WriteLine("Setting VFOA to " + lastRXFrequency.ToString("0,########") + " Hz");
                                     if (!setFrequencyVFO(lastRXFrequency))
                                         Console.WriteLine("+++++ Error thRadioHandler, setFrequencyVFO 1");
@@ -270,7 +270,7 @@ namespace SatTrack.RadioInterface {
                         } else {
                             // While the operator is tuning, keep the satellite-frame downlink
                             // tracking the dial.
-                            satDownlinkFrequency = mainVFOFrequency - downlinkDoppler;
+                            satDownlinkFrequency = mainVFOFrequency + downlinkDoppler;
                         }
                     }
 
