@@ -40,11 +40,11 @@ namespace SatTrack
             using (WebClient c = new WebClient())
             {
                 list = JsonConvert.DeserializeObject<List<infoStatus>>(
-                    c.DownloadString("https://amsat.org/status/api/v1/sat_info.php?name=" + name + " &hours=24"),
+                    c.DownloadString(Properties.Settings.Default.AmsatStatusURL + "?name=" + name + " &hours=24"),
                     new Newtonsoft.Json.JsonConverter[]{new IsoDateTimeConverter()
                   {
-                      // Day comes before month in reported_time strings.
-                      DateTimeFormat = "dd-MM-yyyy hh:mm:ss"
+                      // Day comes before month, and the hour runs 0-23, in reported_time strings.
+                      DateTimeFormat = "dd-MM-yyyy HH:mm:ss"
                   }});
             }
 
