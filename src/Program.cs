@@ -37,17 +37,7 @@ namespace SatTrack
                 Angle.FromDegrees(Settings.Default.StationLongitude),
                 Settings.Default.StationAltitude / 1000.0));
 
-            // Three lines a satellite: name, line 1, line 2.
-            string[] lines = File.ReadAllLines(args[0]).Where(l => l.Trim().Length > 0).ToArray();
-            List<SatInfo> listSatInfo = new List<SatInfo>();
-            for (int i = 0; i + 2 < lines.Length; i += 3)
-            {
-                SatInfo satInfo = new SatInfo(0);
-                satInfo.satellite = new Satellite(new Tle(lines[i], lines[i + 1], lines[i + 2]));
-                // The planner and the radars read futurePasses at once.
-                satInfo.reCalculate(groundStation, 24);
-                listSatInfo.Add(satInfo);
-            }
+            List<SatInfo> listSatInfo = loadSatellites(args[0], groundStation);
 
             // The alarm timer runs on a thread-pool thread; the message box is posted to the UI
             // thread and shown once the message loop runs.
@@ -131,6 +121,24 @@ namespace SatTrack
             radio?.Close();
             aclog?.close();
             return 0;
+        }
+
+        /// <summary>
+        /// Reads a TLE file, three lines a satellite (name, line 1, line 2), and computes each
+        /// satellite's passes once, since the planner and the radars read futurePasses at once.
+        /// </summary>
+        public static List<SatInfo> loadSatellites(string tleFile, GroundStation groundStation)
+        {
+            string[] lines = File.ReadAllLines(tleFile).Where(l => l.Trim().Length > 0).ToArray();
+            List<SatInfo> listSatInfo = new List<SatInfo>();
+            for (int i = 0; i + 2 < lines.Length; i += 3)
+            {
+                SatInfo satInfo = new SatInfo(0);
+                satInfo.satellite = new Satellite(new Tle(lines[i], lines[i + 1], lines[i + 2]));
+                satInfo.reCalculate(groundStation, 24);
+                listSatInfo.Add(satInfo);
+            }
+            return listSatInfo;
         }
     }
 }

@@ -129,15 +129,27 @@ namespace SuperSimpleTcp
             Events.HandleDisconnected(this, new ConnectionEventArgs { IpPort = IpPort });
         }
 
+        /// <summary>
+        /// While disconnected the data is dropped; a connection that fails while sending is
+        /// dropped and reported through Disconnected.
+        /// </summary>
         public void Send(string data)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(data);
-            lock (sendLock)
+            try
             {
-                if (!IsConnected)
-                    throw new IOException("Not connected to " + IpPort);
-                stream.Write(bytes, 0, bytes.Length);
-                stream.Flush();
+                lock (sendLock)
+                {
+                    if (!IsConnected)
+                        return;
+                    stream.Write(bytes, 0, bytes.Length);
+                    stream.Flush();
+                }
+            }
+            catch (IOException)
+            {
+                Drop();
+                return;
             }
             Events.HandleDataSent(this, new DataSentEventArgs { IpPort = IpPort, BytesSent = bytes.Length });
         }
