@@ -79,8 +79,9 @@ namespace SatTrack
                     radio.initCommunication(Settings.Default.RadioComPort, Settings.Default.RadioBaudrate);
                     radio.setTransponderForSatellite(downlink, uplink, transponder.offsetUplink,
                         transponder.transponder == TransponderData.transponderMode.Inverting, transponder.isSplit());
-                    radio.setDownlinkRadioMode(modeDownlink, transponder.isSplit());
+                    // The downlink's VFO is selected last, as the Doppler loop expects.
                     radio.setUplinkRadioMode(modeUplink, transponder.isSplit());
+                    radio.setDownlinkRadioMode(modeDownlink, transponder.isSplit());
                     radio.sendUpdates(true);
                 }
 

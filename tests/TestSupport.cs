@@ -83,8 +83,9 @@ namespace SatTrack.Tests
             while (!text.ToString().EndsWith(marker) && DateTime.Now < end)
             {
                 var fd = new PollFd { fd = master, events = 1 };
-                if (poll(ref fd, 1, 50) > 0)
-                    text.Append(Encoding.ASCII.GetString(buffer, 0, (int)read(master, buffer, (IntPtr)buffer.Length)));
+                int count = poll(ref fd, 1, 50) > 0 ? (int)read(master, buffer, (IntPtr)buffer.Length) : 0;
+                if (count > 0)
+                    text.Append(Encoding.ASCII.GetString(buffer, 0, count));
             }
             return text.ToString();
         }
