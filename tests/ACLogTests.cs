@@ -99,6 +99,18 @@ namespace SatTrack.Tests
         }
 
         [Fact]
+        public void ReconnectsAfterTheLogbookClosesTheConnection()
+        {
+            program.Close();
+            using (TcpClient again = listener.AcceptTcpClient())
+            {
+                var buffer = new byte[256];
+                again.ReceiveTimeout = 5000;
+                Assert.Equal("<CMD><SETUPDATESTATE><VALUE>TRUE</VALUE></CMD>\r\n", Encoding.UTF8.GetString(buffer, 0, again.GetStream().Read(buffer, 0, buffer.Length)));
+            }
+        }
+
+        [Fact]
         public void GridUpdateSetsTheDxAntennaAnglesAndAnInvalidGridKeepsTheLocation()
         {
             SatInfo sat = TestSupport.Satellites()[0];
