@@ -109,17 +109,36 @@ namespace SatTrack.Tests
         }
 
         [Fact]
-        public void ExpiredAlarmsAreDroppedWhenPassAlarmsStarts()
+        public void ExpiredAlarmsAreDroppedWhenPassAlarmsStartsAndTheOthersAreKeptOnDisk()
+        {
+            AppDomain program = TestSupport.ProgramDomain();
+            try
+            {
+                program.DoCallBack(StartAlarmsAndReload);
+                Assert.False((bool)program.GetData("OLD"));
+                Assert.True((bool)program.GetData("NEW"));
+                Assert.DoesNotContain("OLD", (string)program.GetData("saved"));
+            }
+            finally
+            {
+                AppDomain.Unload(program);
+            }
+        }
+
+        /// <summary>Runs in the program's domain; what PassAlarms saved is read back from disk.</summary>
+        private static void StartAlarmsAndReload()
         {
             TestSupport.Settings("aosAlarms", JsonConvert.SerializeObject(new[]
             {
                 new AlarmEntry(DateTime.UtcNow.AddMinutes(-10), "OLD"),
                 new AlarmEntry(DateTime.UtcNow.AddHours(2), "NEW"),
             }));
+            new PassAlarms();
+            Settings.Default.Reload();
             var alarms = new PassAlarms();
-            Assert.False(alarms.IsAnyAlarmSet("OLD"));
-            Assert.True(alarms.IsAnyAlarmSet("NEW"));
-            Assert.DoesNotContain("OLD", Settings.Default.aosAlarms);
+            AppDomain.CurrentDomain.SetData("OLD", alarms.IsAnyAlarmSet("OLD"));
+            AppDomain.CurrentDomain.SetData("NEW", alarms.IsAnyAlarmSet("NEW"));
+            AppDomain.CurrentDomain.SetData("saved", Settings.Default.aosAlarms);
         }
 
         private static Bitmap Draw(RadarControl radar)

@@ -28,6 +28,23 @@ namespace SatTrack.Tests
                 Properties.Settings.Default[(string)nameValues[i]] = nameValues[i + 1];
         }
 
+        /// <summary>
+        /// A domain started as `mono SatTrack.exe` starts (here with no arguments, so it only prints
+        /// its usage): SatTrack.exe is the entry assembly and SatTrack.exe.config its config, so
+        /// user settings are saved to and read from the program's own user.config.
+        /// </summary>
+        public static AppDomain ProgramDomain()
+        {
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            AppDomain program = AppDomain.CreateDomain("SatTrack", null, new AppDomainSetup
+            {
+                ApplicationBase = folder,
+                ConfigurationFile = System.IO.Path.Combine(folder, "SatTrack.exe.config"),
+            });
+            program.ExecuteAssembly(System.IO.Path.Combine(folder, "SatTrack.exe"), new string[0]);
+            return program;
+        }
+
         public static List<SatInfo> Satellites() => Program.loadSatellites(TleFile, Station);
 
         public static void WaitUntil(Func<bool> condition, int timeoutMs = 5000)
