@@ -381,7 +381,7 @@ namespace SatTrack
                                 setFieldACLog("RSTS", "599");
                                 setFieldACLog("RSTR", "599");
                                 break;
-                            case "DV":
+                            case "DSTAR":
                                 setFieldACLog("RSTS", "59");
                                 setFieldACLog("RSTR", "59");
                                 break;

@@ -87,6 +87,10 @@ namespace SatTrack.Tests
                 Assert.Contains(Field("SATNAME", "TEVEL3") + Field("FREQUENCY", "145.970000") + Field("BAND", "2") +
                     Field("MODE", "PKT") + Field("RSTS", "599") + Field("RSTR", "599"), sent);
 
+                aclog.sendData("DEMOSAT-1", 145850000, 435850000, radioInterface.radioMode.DV, radioInterface.radioMode.DV, 1, 2, null);
+                sent = Read(Field("OTHER8", "2M"));
+                Assert.Contains(Field("MODE", "DSTAR") + Field("RSTS", "59") + Field("RSTR", "59"), sent);
+
                 aclog.sendData("DEMOSAT-1", 145900000, 0, radioInterface.radioMode.FM, radioInterface.radioMode.FM, 1, 2, null);
                 sent = Read(Field("OTHER7", ""));
                 Assert.Contains(Field("FREQUENCY", "") + Field("BAND", "") + Field("MODE", ""), sent);
