@@ -120,6 +120,7 @@ namespace SatTrack
             timer.Stop();
             rotor?.Close();
             radio?.Close();
+            aclog?.clearData();
             aclog?.close();
             return 0;
         }

@@ -43,13 +43,20 @@ namespace SatTrack.Tests
                     while (!received.ToString().Contains("<CONTROL>TXTENTRYSATNAME</CONTROL><VALUE>DEMOSAT-1</VALUE>"))
                         received.Append(Encoding.UTF8.GetString(buffer, 0, aclog.GetStream().Read(buffer, 0, buffer.Length)));
                     Assert.StartsWith("<CMD><SETUPDATESTATE><VALUE>TRUE</VALUE></CMD>", received.ToString());
-                }
 
-                TestSupport.WaitUntil(() => Application.OpenForms.Count > 0);
-                Form planner = Application.OpenForms[0];
-                planner.BeginInvoke((Action)planner.Close);
-                Assert.True(ui.Join(15000));
-                Assert.Equal(0, exitCode);
+                    TestSupport.WaitUntil(() => Application.OpenForms.Count > 0);
+                    Form planner = Application.OpenForms[0];
+                    planner.BeginInvoke((Action)planner.Close);
+                    Assert.True(ui.Join(15000));
+                    Assert.Equal(0, exitCode);
+
+                    // When tracking ends, the satellite's fields are emptied before the link closes.
+                    int count;
+                    while ((count = aclog.GetStream().Read(buffer, 0, buffer.Length)) > 0)
+                        received.Append(Encoding.UTF8.GetString(buffer, 0, count));
+                    Assert.Contains("<CONTROL>TXTENTRYSATNAME</CONTROL><VALUE></VALUE>", received.ToString());
+                    Assert.EndsWith("<CONTROL>TXTENTRYOTHER6</CONTROL><VALUE></VALUE></CMD>\r\n", received.ToString());
+                }
                 aclogListener.Stop();
             }
         }
