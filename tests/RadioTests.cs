@@ -69,8 +69,7 @@ namespace SatTrack.Tests
                     radio.setUplinkRadioMode(radioInterface.radioMode.LSB, false);
                     radio.setDownlinkRadioMode(radioInterface.radioMode.USB, false);
                     radio.sendUpdates(true);
-                    Assert.Equal('2', rig.Mode["A"]);
-                    Assert.Equal('1', rig.Mode["B"]);
+                    TestSupport.WaitUntil(() => rig.Mode["A"] == '2' && rig.Mode["B"] == '1');
 
                     TestSupport.WaitUntil(() => rig.A == 145899000 && rig.B == 435603000);
                     radio.setDoppler(2000, -6000);

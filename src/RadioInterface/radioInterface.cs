@@ -181,61 +181,66 @@ namespace SatTrack.RadioInterface {
 
                         // Don't send updates to the rig, if the user just changed the frequency
                         if (timeSinceVFOActivity() > 1000) {
-                            if (!isSplit) {
-                                if (!getFrequencyVFO()) Console.WriteLine("+++++ Error thRadioHandler, getFrequencyVFO 1");
-                            }
-
-                            // new transponder
-                            if (transponderUpdated) {
-                                transponderUpdated = false;
-                                // get the main VFO frequency from the rig to get the mode set back
-                                if (!getFrequencyVFO()) Console.WriteLine("+++++ Error thRadioHandler, getFrequencyVFO 2");
-                                lastRXFrequency = mainVFOFrequency;
-                                subVFOFrequencyPrevious = subVFOFrequency;
-                            }
-
-                            // Modes not listed, such as NotDefined, keep the previous threshold.
-                            // Before any mode has matched, that threshold is 0, so any difference
-                            // retunes.
-                            switch (mainVFOMode) {
-                                case radioMode.LSB:
-                                case radioMode.USB:
-                                    maxFrequencyDelta = Properties.Settings.Default.MaxDeltaSSB;
-                                    break;
-                                case radioMode.LSBD:
-                                case radioMode.USBD:
-                                    maxFrequencyDelta = Properties.Settings.Default.MaxDeltaSSBD;
-                                    break;
-                                case radioMode.CW:
-                                    maxFrequencyDelta = Properties.Settings.Default.MaxDeltaCW;
-                                    break;
-                                case radioMode.FM:
-                                case radioMode.FMD:
-                                case radioMode.DV:
-                                    maxFrequencyDelta = Properties.Settings.Default.MaxDeltaFM;
-                                    break;
-                            }
-
-                            // Detect external downlink change
-                            if (lastRXFrequency != mainVFOFrequency) {
-                                lastRXFrequency = mainVFOFrequency;
-                                satDownlinkFrequency = mainVFOFrequency + downlinkDoppler;
-                            } else {
-                                if (isSplit) {
-                                    satDownlinkFrequency = transponderDownlinkFrequency;
-                                    satDownlinkFrequency += offsetUplink;
+                            // Reading the rig and taking it as the operator's tuning must not interleave with
+                            // setTransponderForSatellite, or a frequency read before the transponder was set
+                            // replaces the satellite downlink.
+                            lock (myLock) {
+                                if (!isSplit) {
+                                    if (!getFrequencyVFO()) Console.WriteLine("+++++ Error thRadioHandler, getFrequencyVFO 1");
                                 }
 
-                                // Only retune when the drift exceeds the mode threshold. Example:
-                                // with a threshold of 50, moving from 145,900,000 to 145,900,040
-                                // sends nothing.
-                                if (sendUpdatesToRadio &&
-                                Math.Abs(lastRXFrequency - (satDownlinkFrequency - downlinkDoppler)) > maxFrequencyDelta) {
-                                    lastRXFrequency = satDownlinkFrequency - downlinkDoppler;
-                                    Console.WriteLine("Setting VFOA to " + lastRXFrequency.ToString("0,########") + " Hz");
-                                    if (!setFrequencyVFO(lastRXFrequency))
-                                        Console.WriteLine("+++++ Error thRadioHandler, setFrequencyVFO 1");
-                                    mainVFOFrequency = lastRXFrequency;
+                                // new transponder
+                                if (transponderUpdated) {
+                                    transponderUpdated = false;
+                                    // get the main VFO frequency from the rig to get the mode set back
+                                    if (!getFrequencyVFO()) Console.WriteLine("+++++ Error thRadioHandler, getFrequencyVFO 2");
+                                    lastRXFrequency = mainVFOFrequency;
+                                    subVFOFrequencyPrevious = subVFOFrequency;
+                                }
+
+                                // Modes not listed, such as NotDefined, keep the previous threshold.
+                                // Before any mode has matched, that threshold is 0, so any difference
+                                // retunes.
+                                switch (mainVFOMode) {
+                                    case radioMode.LSB:
+                                    case radioMode.USB:
+                                        maxFrequencyDelta = Properties.Settings.Default.MaxDeltaSSB;
+                                        break;
+                                    case radioMode.LSBD:
+                                    case radioMode.USBD:
+                                        maxFrequencyDelta = Properties.Settings.Default.MaxDeltaSSBD;
+                                        break;
+                                    case radioMode.CW:
+                                        maxFrequencyDelta = Properties.Settings.Default.MaxDeltaCW;
+                                        break;
+                                    case radioMode.FM:
+                                    case radioMode.FMD:
+                                    case radioMode.DV:
+                                        maxFrequencyDelta = Properties.Settings.Default.MaxDeltaFM;
+                                        break;
+                                }
+
+                                // Detect external downlink change
+                                if (lastRXFrequency != mainVFOFrequency) {
+                                    lastRXFrequency = mainVFOFrequency;
+                                    satDownlinkFrequency = mainVFOFrequency + downlinkDoppler;
+                                } else {
+                                    if (isSplit) {
+                                        satDownlinkFrequency = transponderDownlinkFrequency;
+                                        satDownlinkFrequency += offsetUplink;
+                                    }
+
+                                    // Only retune when the drift exceeds the mode threshold. Example:
+                                    // with a threshold of 50, moving from 145,900,000 to 145,900,040
+                                    // sends nothing.
+                                    if (sendUpdatesToRadio &&
+                                    Math.Abs(lastRXFrequency - (satDownlinkFrequency - downlinkDoppler)) > maxFrequencyDelta) {
+                                        lastRXFrequency = satDownlinkFrequency - downlinkDoppler;
+                                        Console.WriteLine("Setting VFOA to " + lastRXFrequency.ToString("0,########") + " Hz");
+                                        if (!setFrequencyVFO(lastRXFrequency))
+                                            Console.WriteLine("+++++ Error thRadioHandler, setFrequencyVFO 1");
+                                        mainVFOFrequency = lastRXFrequency;
+                                    }
                                 }
                             }
 
