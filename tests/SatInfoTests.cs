@@ -31,7 +31,8 @@ namespace SatTrack.Tests
             {
                 SatelliteVisibilityPeriod pass = sat.futurePasses[i];
                 Assert.True(pass.Start < pass.End);
-                Assert.True(pass.Start > DateTime.UtcNow && pass.End < DateTime.UtcNow.AddHours(24));
+                // A pass under way at either end of the 24 hours keeps its real AOS or LOS.
+                Assert.True(pass.End > DateTime.UtcNow && pass.Start < DateTime.UtcNow.AddHours(24));
                 Assert.True(pass.MaxElevation.Degrees >= 10);
                 Assert.InRange(sat.listTracks[i].First().Elevation.Degrees, 9.9, 10.1);
                 Assert.Equal(sat.listTracks[i].Max(o => o.Elevation.Degrees), pass.MaxElevation.Degrees, 0.5);
