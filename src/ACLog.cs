@@ -182,7 +182,7 @@ namespace SatTrack
 
             // Tags are matched without regard to case, and only the first occurrence is used.
             int startofvalue = record.ToUpper().IndexOf(startofield);                                      // Find the field
-            startofvalue += startofield.Length;                                                            // look for the value after the tag
+            if (startofvalue > -1) startofvalue += startofield.Length;                                     // look for the value after the tag
 
             int endoffvalue = record.ToUpper().IndexOf(endoffield);                                        // Look for the end of value
 
@@ -319,9 +319,9 @@ namespace SatTrack
             setFieldACLog("SATNAME", satName);
 
             // write Uplink frequency
-            float frequencyUplinkMhz = frequencyUplink; frequencyUplinkMhz = frequencyUplinkMhz / 1000000;
+            double frequencyUplinkMhz = frequencyUplink; frequencyUplinkMhz = frequencyUplinkMhz / 1000000;
             // Hz to MHz, e.g. 145900000 becomes 145.9, which F6 formats as 145.900000.
-            float frequencyDownlinkMhz = frequencyDownlink; frequencyDownlinkMhz = frequencyDownlinkMhz / 1000000;
+            double frequencyDownlinkMhz = frequencyDownlink; frequencyDownlinkMhz = frequencyDownlinkMhz / 1000000;
             if (frequencyUplinkMhz == 0) // in case there is no uplink frequency, clear the field
             {
                 setFieldACLog("FREQUENCY", "");
@@ -339,8 +339,8 @@ namespace SatTrack
                 else if ((frequencyUplinkMhz >= 1290) && (frequencyUplinkMhz <= 1300)) setFieldACLog("BAND", "23");
 
                 string modeString = "";
-                // Auto is logged as SSB.
-                if (frequencyUplinkMhz > 0 && (modeUplink == radioMode.USB || modeUplink == radioMode.Auto))
+                // LSB and Auto are logged as SSB.
+                if (frequencyUplinkMhz > 0 && (modeUplink == radioMode.USB || modeUplink == radioMode.LSB || modeUplink == radioMode.Auto))
                 {
                     modeString = "SSB"; // this will then be changed to PKT if need be
                 }

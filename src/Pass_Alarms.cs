@@ -26,6 +26,7 @@ namespace SatTrack
         /// </summary>
         private void tick_checkAlarms(object sender)
         {
+            lock (allAlarms)
             for (int i = 0; i < allAlarms.Count; i++)
             {
                 // is the alarmtime - time for alarm in past ?
@@ -34,8 +35,8 @@ namespace SatTrack
                     Console.WriteLine(DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("D3") + "::**** Alarm event for " + allAlarms[i]._name + " AOS at " + allAlarms[i]._alarmtime.ToLongTimeString());
                     AlarmEventArgs ae = new AlarmEventArgs(allAlarms[i]._alarmtime, allAlarms[i]._name);
                     OnAlarm(ae);
-                    // then remove them
-                    Delete(allAlarms[i]);
+                    // then remove them; the next alarm moves down to index i
+                    Delete(allAlarms[i--]);
                 }
             }
         }
@@ -45,6 +46,7 @@ namespace SatTrack
         /// </summary>
         public void deleteOldAlarms()
         {
+            lock (allAlarms)
             for (int i = 0; i < allAlarms.Count; i++)
             {
                 // is the alarmtime - time for alarm in past ?
@@ -52,8 +54,8 @@ namespace SatTrack
                 {
                     AlarmEventArgs ae = new AlarmEventArgs(allAlarms[i]._alarmtime, allAlarms[i]._name);
 
-                    // then remove them
-                    Delete(allAlarms[i]);
+                    // then remove them; the next alarm moves down to index i
+                    Delete(allAlarms[i--]);
                 }
             }
         }
@@ -100,12 +102,16 @@ namespace SatTrack
         {
             // Removing a near-matching entry first makes re-adding replace an alarm rather than
             // duplicate it.
-            this.Delete(alarm);
-            this.allAlarms.Add(alarm);
-            Console.WriteLine(DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("D3") + "::**** Alarm Added for " + alarm._name + " AOS at " + alarm._alarmtime.ToLongTimeString());
+            // The list is locked because the timer thread walks it while the UI adds and deletes.
+            lock (allAlarms)
+            {
+                this.Delete(alarm);
+                this.allAlarms.Add(alarm);
+                Console.WriteLine(DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("D3") + "::**** Alarm Added for " + alarm._name + " AOS at " + alarm._alarmtime.ToLongTimeString());
 
-            Settings.Default.aosAlarms = JsonConvert.SerializeObject(allAlarms, Newtonsoft.Json.Formatting.Indented);
-            Settings.Default.Save();
+                Settings.Default.aosAlarms = JsonConvert.SerializeObject(allAlarms, Newtonsoft.Json.Formatting.Indented);
+                Settings.Default.Save();
+            }
         }
         /// <summary>
         /// Matches when date and hour are equal and minutes differ by under 10: 14:03 matches
@@ -115,6 +121,7 @@ namespace SatTrack
             (a.Year == b.Year) && (a.Month == b.Month) && (a.Day == b.Day) && (a.Hour == b.Hour) && (Math.Abs(a.Minute - b.Minute) < 10);
         public void Delete(AlarmEntry alarm)
         {
+            lock (allAlarms)
             try
             {
                 //Alarm to delete
@@ -139,6 +146,7 @@ namespace SatTrack
         /// </summary>
         public void Delete(string name)
         {
+            lock (allAlarms)
             try
             {
                 allAlarms.RemoveAll(r => r._name == name);
@@ -154,6 +162,7 @@ namespace SatTrack
         }
         public bool IsAlarmSet(AlarmEntry alarm)
         {
+            lock (allAlarms)
             try
             {
                 // Single throws when nothing matches, and the catch turns that into false.
@@ -166,6 +175,7 @@ namespace SatTrack
         }
         public bool IsAnyAlarmSet(string name)
         {
+            lock (allAlarms)
             try
             {
                 IEnumerable<AlarmEntry> alarms = allAlarms.Where(r => r._name == name);

@@ -92,7 +92,7 @@ namespace SatTrack
             {
                 this.timeAOS = this.sat.futurePasses[showSpecific].Start;
             }
-            else if (this.sat.futurePasses.Count > 0)
+            else if (this.sat.futurePasses != null && this.sat.futurePasses.Count > 0)
             {
                 this.timeAOS = this.sat.futurePasses[0].Start;
             }
@@ -296,6 +296,7 @@ namespace SatTrack
             g.DrawString("S", f2, b, new Rectangle(center.X, center.Y + height / 2 - 25, 30, 30));
             g.DrawString("E", f2, b, new Rectangle(center.X + width / 2 - 25, center.Y - 25, 30, 30));
             g.DrawString("W", f2, b, new Rectangle(center.X - width / 2 + 5, center.Y - 25, 30, 30));
+            b2.Dispose(); p4.Dispose(); p5.Dispose(); f.Dispose(); f2.Dispose();
         }
 
 
@@ -500,6 +501,7 @@ namespace SatTrack
                             (int)ext4.Width * 2, (int)ext4.Height));
                     }
                 }
+                font.Dispose(); font2.Dispose(); font3.Dispose();
             }
         }
 
@@ -623,7 +625,7 @@ namespace SatTrack
                       (int)ext4.Width * 2, (int)ext4.Height));
                 }
 
-
+                font.Dispose(); font2.Dispose(); font3.Dispose();
             }
             stpW.Stop();
             if(this.debugShowPerformance)

@@ -188,6 +188,8 @@ namespace SatTrack
                     listTracks.Clear();
                     foreach (SGPdotNET.Observation.SatelliteVisibilityPeriod pass in futurePasses)
                     {
+                        // A pass that does not end after its start gets no track.
+                        localTrack = null;
                         if (pass.End > pass.Start)
                         {
 

@@ -111,6 +111,8 @@ namespace SatTrack
             }
             catch (Exception)
             {
+                // A setting that is not valid JSON also leaves an empty list.
+                listTransponderAllSats = new List<TransponderData>();
             }
         }
         public void exportTransponderJSon(string filename)
@@ -132,11 +134,12 @@ namespace SatTrack
         {
             if (filename.Length == 0)
                 return;
-            // The stored list is cleared and saved before the file is read, so a file that cannot
-            // be read leaves no transponders behind.
-            deleteAll();
+            // The file is read before the stored list is cleared, so a file that cannot be read
+            // leaves the stored transponders as they were.
             string jtext = File.ReadAllText(filename);
-            listTransponderAllSats = JsonConvert.DeserializeObject<List<TransponderData>>(jtext);
+            var list = JsonConvert.DeserializeObject<List<TransponderData>>(jtext);
+            deleteAll();
+            listTransponderAllSats = list;
             if (listTransponderAllSats == null)
                 listTransponderAllSats = new List<TransponderData>();
             saveTransponderList();
@@ -145,8 +148,6 @@ namespace SatTrack
         {
             if (filename.Length == 0)
                 return;
-            
-            Delete(satname);    // delete previous transponders of this sat
 
             string jtext = File.ReadAllText(filename);
             var list = JsonConvert.DeserializeObject<List<TransponderData>>(jtext);
@@ -156,6 +157,7 @@ namespace SatTrack
 
             // Only entries for the requested satellite are kept, even if the file holds others.
             list.RemoveAll(r => r.satName != satname);
+            Delete(satname);    // delete previous transponders of this sat, once the file is read
             listTransponderAllSats.AddRange(list);
             saveTransponderList();
         }

@@ -91,6 +91,10 @@ namespace SatTrack.Tests
                 sent = Read(Field("OTHER8", "2M"));
                 Assert.Contains(Field("MODE", "DSTAR") + Field("RSTS", "59") + Field("RSTR", "59"), sent);
 
+                aclog.sendData("DEMOSAT-1", 435800000, 145900000, radioInterface.radioMode.USB, radioInterface.radioMode.LSB, 1, 2, null);
+                sent = Read(Field("OTHER8", "70CM"));
+                Assert.Contains(Field("MODE", "SSB") + Field("RSTS", "59") + Field("RSTR", "59"), sent);
+
                 aclog.sendData("DEMOSAT-1", 145900000, 0, radioInterface.radioMode.FM, radioInterface.radioMode.FM, 1, 2, null);
                 sent = Read(Field("OTHER7", ""));
                 Assert.Contains(Field("FREQUENCY", "") + Field("BAND", "") + Field("MODE", ""), sent);

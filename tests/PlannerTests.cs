@@ -109,6 +109,33 @@ namespace SatTrack.Tests
         }
 
         [Fact]
+        public void AlarmsDueTogetherAllFireInOneCheckAndAllAreDropped()
+        {
+            TestSupport.Settings();
+            var alarms = new PassAlarms();
+            // The timer is stopped so that one check, as the timer makes it, sees all three alarms.
+            ((System.Threading.Timer)typeof(PassAlarms).GetField("timerCheckAlarms", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(alarms)).Change(Timeout.Infinite, Timeout.Infinite);
+            Thread.Sleep(200);
+            var fired = new List<string>();
+            alarms.eventAOSAlarm += (s, e) => fired.Add(e._name);
+            var later = new AlarmEntry(DateTime.UtcNow.AddMinutes(30), "DEMOSAT-1");
+            alarms.Add(new AlarmEntry(DateTime.UtcNow.AddMinutes(2), "DEMOSAT-1"));
+            alarms.Add(new AlarmEntry(DateTime.UtcNow.AddMinutes(3), "DEMOSAT-2"));
+            alarms.Add(later);
+            typeof(PassAlarms).GetMethod("tick_checkAlarms", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(alarms, new object[] { null });
+            Assert.Equal(new[] { "DEMOSAT-1", "DEMOSAT-2" }, fired);
+            Assert.True(alarms.IsAlarmSet(later));
+
+            alarms.Add(new AlarmEntry(DateTime.UtcNow.AddMinutes(2), "DEMOSAT-2"));
+            alarms.Add(new AlarmEntry(DateTime.UtcNow.AddMinutes(-1), "DEMOSAT-3"));
+            alarms.deleteOldAlarms();
+            Assert.False(alarms.IsAnyAlarmSet("DEMOSAT-2"));
+            Assert.False(alarms.IsAnyAlarmSet("DEMOSAT-3"));
+            Assert.True(alarms.IsAlarmSet(later));
+        }
+
+        [Fact]
         public void ExpiredAlarmsAreDroppedWhenPassAlarmsStartsAndTheOthersAreKeptOnDisk()
         {
             AppDomain program = TestSupport.ProgramDomain();
@@ -168,6 +195,14 @@ namespace SatTrack.Tests
             Bitmap other = Draw(new RadarControl(TestSupport.Station, "DEMOSAT-1", "DEMOSAT-2", -1, alarms, satellites));
             Assert.False(Shows(other, Color.LightGreen));
             Assert.True(Shows(other, satellites[0].passIsActive ? Color.Yellow : Color.OrangeRed));
+        }
+
+        [Fact]
+        public void LiveRadarOfASatelliteWithoutPredictionsIsBuilt()
+        {
+            var sat = new SatInfo(0) { satellite = satellites[0].satellite };
+            using (var radar = new RadarControl(TestSupport.Station, "DEMOSAT-1", "DEMOSAT-1", -1, new PassAlarms(), new List<SatInfo> { sat }))
+                Draw(radar);
         }
 
         [Fact]

@@ -41,6 +41,21 @@ namespace SatTrack.Tests
         }
 
         [Fact]
+        public void ABadSettingOrImportFileLosesNoTransponders()
+        {
+            TestSupport.Settings("AllTransponders", "{not json");
+            var transponders = new Transponder();
+            transponders.Insert(Entry("DEMOSAT-1", "V/U", 435800000, 145900000));
+
+            string bad = Path.GetTempFileName();
+            File.WriteAllText(bad, "{not json");
+            Assert.ThrowsAny<System.Exception>(() => transponders.importTransponderJSon(bad));
+            Assert.ThrowsAny<System.Exception>(() => transponders.importTransponderJSon(bad, "DEMOSAT-1"));
+            Assert.Throws<FileNotFoundException>(() => transponders.importTransponderJSon(bad + ".missing"));
+            Assert.Single(new Transponder().getTransponderList("DEMOSAT-1"));
+        }
+
+        [Fact]
         public void CsvImportReadsOneSatellitesLinesInHertz()
         {
             string file = Path.GetTempFileName();
