@@ -83,6 +83,13 @@ namespace SatTrack.Tests
                     TestSupport.WaitUntil(() => rig.B == 435601000);
                     Thread.Sleep(1500);
                     Assert.Equal(145903000, rig.A);
+
+                    // On a normal transponder the uplink moves with the downlink.
+                    radio.setTransponderForSatellite(145900000, 435600000, 0, false, false);
+                    TestSupport.WaitUntil(() => rig.A == 145898000 && rig.B == 435606000);
+                    Thread.Sleep(1500);
+                    lock (rig) rig.A += 5000;
+                    TestSupport.WaitUntil(() => rig.B == 435611000);
                     radio.Close();
                 }
                 finally

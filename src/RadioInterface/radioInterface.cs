@@ -248,9 +248,10 @@ namespace SatTrack.RadioInterface {
                                 // The uplink follows the downlink's distance from the
                                 // transponder's reference downlink. Example: reference downlink
                                 // 145,900,000 and satellite downlink 145,901,000 give diff -1,000,
-                                // so a 435,600,000 reference uplink becomes 435,599,000.
+                                // so a 435,600,000 reference uplink becomes 435,599,000 on an
+                                // inverting transponder and 435,601,000 on a normal one.
                                 long diff = transponderDownlinkFrequency - satDownlinkFrequency;
-                                satUplinkFrequency = transponderUplinkFrequency + diff;
+                                satUplinkFrequency = transponderUplinkFrequency + (invertingTransponder ? diff : -diff);
                                 if (!isSplit) {
                                     satUplinkFrequency += offsetUplink;
                                 }
