@@ -31,15 +31,19 @@ namespace SatTrack.Tests
         private static void Reply(rotorInterface rotor, Pty pty, string reply)
         {
             var port = Field<SerialPort>(rotor, "serialport");
-            pty.Write(reply);
-            TestSupport.WaitUntil(() => port.BytesToRead == reply.Length);
-            rotor.GetType().GetMethod("MyPort_DataReceived", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(rotor, new object[] { port, null });
+            // Each piece between '|' arrives as an event of its own.
+            foreach (string piece in reply.Split('|'))
+            {
+                pty.Write(piece);
+                TestSupport.WaitUntil(() => port.BytesToRead == piece.Length);
+                rotor.GetType().GetMethod("MyPort_DataReceived", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(rotor, new object[] { port, null });
+            }
         }
 
         [Theory]
-        [InlineData(typeof(RotorGS232), "AZ=123  EL=045")]
-        [InlineData(typeof(RotorGS232B), "AZ=123  EL=045")]
+        [InlineData(typeof(RotorGS232), "AZ=123  EL=0|45")]
+        [InlineData(typeof(RotorGS232B), "AZ=123  EL=0|45")]
         [InlineData(typeof(RotorGS232A), "+0123+0045\r\n")]
         public void SerialRotorClampsWrapsSkipsSmallMovesAndReadsThePositionBack(Type type, string reply)
         {
@@ -47,6 +51,7 @@ namespace SatTrack.Tests
             var rotor = (rotorInterface)Activator.CreateInstance(type);
             using (var pty = new Pty())
             {
+                Assert.False(rotor.initCommunication("", 9600));
                 try
                 {
                     Assert.True(rotor.initCommunication(pty.SlavePath, 9600));
@@ -107,15 +112,25 @@ namespace SatTrack.Tests
             {
                 var rotor = (rotorInterface)Activator.CreateInstance(type);
                 controller.Client.ReceiveTimeout = 5000;
-                Assert.True(rotor.initCommunication("127.0.0.1", ((IPEndPoint)controller.Client.LocalEndPoint).Port, 0));
+                int port = ((IPEndPoint)controller.Client.LocalEndPoint).Port;
+                // Another program holds the receive port (Mono's own sockets would share it).
+                using (var busy = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ExclusiveAddressUse = true })
+                {
+                    busy.Bind(new IPEndPoint(IPAddress.Any, 0));
+                    Assert.False(((rotorInterface)Activator.CreateInstance(type)).initCommunication("127.0.0.1", port, ((IPEndPoint)busy.LocalEndPoint).Port));
+                }
+                Assert.True(rotor.initCommunication("127.0.0.1", port, 0));
+                System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
                 Assert.True(rotor.sendPosition(331.25, 12.5, "DEMOSAT-1", 435800000, 145900000, USB, radioInterface.radioMode.LSB));
                 Assert.True(rotor.sendPosition(332.0, 13.0));
                 IPEndPoint from = null;
                 string sent;
                 do sent = Encoding.UTF8.GetString(controller.Receive(ref from));
                 while (sent == "POLL");
-                Assert.Equal("SNDEMOSAT-1 AZ331.3 EL12.5 UP435800000 UMUSB DN145900000 DMLSB MA4711 RR-0,123456\r\n", sent);
+                Assert.Equal("SN DEMOSAT-1 AZ331.3 EL12.5 UP145900000 UMLSB DN435800000 DMUSB MA4711 RR-0,123456\r\n", sent);
                 Assert.True(rotor.sendPosition(20.0, 5.0));
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
                 do sent = Encoding.UTF8.GetString(controller.Receive(ref from));
                 while (sent == "POLL");
                 Assert.Equal("SN AZ20.0 EL5.0 UP0 UM0 DN0 DM0 MA4711 RR-0,123456\r\n", sent);

@@ -31,7 +31,7 @@ namespace SatTrack.Tests
                 string datagram;
                 do datagram = Encoding.UTF8.GetString(rotorSocket.Receive(ref from));
                 while (datagram == "POLL");
-                Assert.StartsWith("SNDEMOSAT-1 AZ", datagram);
+                Assert.StartsWith("SN DEMOSAT-1 AZ", datagram);
                 Assert.Contains(" EL", datagram);
 
                 aclogListener.Server.ReceiveTimeout = 15000;

@@ -17,6 +17,9 @@ namespace SatTrack.RotorInterface
 
         SerialPort serialport = new SerialPort();
 
+        // Holds a reply until it is whole, as it can arrive split across two DataReceived events.
+        string strAccu = "";
+
         const bool debug = false;
 
         private Thread threadHandler;
@@ -48,8 +51,8 @@ namespace SatTrack.RotorInterface
 
                 serialport.DtrEnable = true;
                 serialport.Handshake = Handshake.None;
-                // The handler is added on every call that reaches this line, so calling init again
-                // after a failed Open adds it twice and each reply would be parsed twice.
+                // Removed first, so calling init again after a failed Open keeps a single handler.
+                serialport.DataReceived -= MyPort_DataReceived;
                 serialport.DataReceived += new SerialDataReceivedEventHandler(MyPort_DataReceived);
                 serialport.WriteTimeout = 800;
                 serialport.ReadBufferSize = 8192;
@@ -71,7 +74,7 @@ namespace SatTrack.RotorInterface
 
                 return serialport.IsOpen;
             }
-            catch (System.IO.IOException ex)
+            catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException || ex is ArgumentException)
             {
                 Console.WriteLine("GS232, could not open port! Exception=" + ex.Message);
                 return false;
@@ -88,15 +91,21 @@ namespace SatTrack.RotorInterface
         {
             SerialPort sp = (SerialPort)sender;
 
-            // Reads only what has arrived so far, so one reply can be split across two events; a
-            // fragment without "AZ=" or "EL=" is only logged.
+            // Reads only what has arrived so far, so one reply can be split across two events; it
+            // is kept in strAccu until three elevation digits follow "EL=".
             byte[] buf = new byte[sp.BytesToRead];
 
             sp.Read(buf, 0, buf.Length);
 
-            string adata1 = System.Text.Encoding.UTF8.GetString(buf);
+            string adata1 = strAccu + System.Text.Encoding.UTF8.GetString(buf);
 
             Console.WriteLine(	"Data from rotor=[" + adata1 + "]");
+            strAccu = "";
+            if (adata1.Contains("AZ=") && (!adata1.Contains("EL=") || adata1.Length < adata1.IndexOf("EL=") + 6))
+            {
+                strAccu = adata1;
+                return;
+            }
 
 
                     //Handle response from GS232B
@@ -215,6 +224,7 @@ namespace SatTrack.RotorInterface
                 catch (Exception ex)
                 {
                     System.Console.WriteLine("GS232 Senddata:" + ex.ToString());
+                    return false;
                 }
             }
             return true;

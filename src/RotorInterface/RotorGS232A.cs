@@ -49,6 +49,7 @@ namespace SatTrack.RotorInterface
 
                 serialport.DtrEnable = true;
                 serialport.Handshake = Handshake.None;
+                serialport.DataReceived -= MyPort_DataReceived;    // a retry after a failed Open keeps one handler
                 serialport.DataReceived += new SerialDataReceivedEventHandler(MyPort_DataReceived);
                 serialport.WriteTimeout = 800;
 
@@ -73,7 +74,7 @@ namespace SatTrack.RotorInterface
               return serialport.IsOpen;
                 
             }
-            catch (System.IO.IOException e)
+            catch (Exception e) when (e is System.IO.IOException || e is UnauthorizedAccessException || e is ArgumentException)
             {
                 Console.WriteLine("GS-232A, could not open port! Exception=" + e.Message);
             }
@@ -219,9 +220,10 @@ namespace SatTrack.RotorInterface
                 catch (Exception e)
                 {
                     Console.WriteLine("GS-232A Senddata:" + e.ToString());
+                    return false;
                 }
             }
-            // Returns true even if Write threw. False means only that the port was not open.
+            // False when the port was not open or Write threw.
             return true;
         }
 

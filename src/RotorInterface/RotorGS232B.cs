@@ -46,6 +46,7 @@ namespace SatTrack.RotorInterface
                 serialport.BaudRate = baudrate;
                 serialport.DtrEnable = true;
                 serialport.Handshake = Handshake.None;
+                serialport.DataReceived -= MyPort_DataReceived;    // a retry after a failed Open keeps one handler
                 serialport.DataReceived += MyPort_DataReceived;
                 serialport.WriteTimeout = 800;
                 // With a threshold of one byte, DataReceived can fire for every few bytes, so a
@@ -66,7 +67,7 @@ namespace SatTrack.RotorInterface
 
                 return serialport.IsOpen;
             }
-            catch (IOException exc)
+            catch (Exception exc) when (exc is IOException || exc is UnauthorizedAccessException || exc is ArgumentException)
             {
                 Console.WriteLine("GS-232B, could not open port! Exception=" + exc.Message);
             }
@@ -245,11 +246,11 @@ namespace SatTrack.RotorInterface
                 catch (Exception e)
                 {
                     Console.WriteLine("GS-232B Senddata:" + e);
+                    return false;
                 }
             }
 
-            // Returns true whenever the port was open. A failed or timed-out write (800 ms) is
-            // only logged.
+            // False when the port was not open or the write failed or timed out (800 ms).
             return true;
         }
 

@@ -67,7 +67,7 @@ namespace SatTrack.RotorInterface
             base.sendPosition(azimuth, elevation);
 
             //Create string to send
-            string data = "SN AZ" + azimuth.ToString("F1") + " EL" + elevation.ToString("F1") +
+            string data = "SN AZ" + azimuth.ToString("F1", CultureInfo.InvariantCulture) + " EL" + elevation.ToString("F1", CultureInfo.InvariantCulture) +
                           " UP" + 0.ToString() +
                           " UM" + 0.ToString() +
                           " DN" + 0.ToString() +
@@ -111,13 +111,13 @@ namespace SatTrack.RotorInterface
             base.sendPosition(azimuth, elevation, satName, frequencyDownlink, frequencyUplink, modeDownlink, modeUplink);
 
             //Create string to send
-            string data = "SN" + satName +
-                            " AZ" + azimuth.ToString("F1") + 
-                            " EL" + elevation.ToString("F1") +
-                            " UP" + frequencyDownlink.ToString() +
-                            " UM" + modeDownlink.ToString() +
-                            " DN" + frequencyUplink.ToString() +
-                            " DM" + modeUplink.ToString() +
+            string data = "SN " + satName +
+                            " AZ" + azimuth.ToString("F1", CultureInfo.InvariantCulture) + 
+                            " EL" + elevation.ToString("F1", CultureInfo.InvariantCulture) +
+                            " UP" + frequencyUplink.ToString() +
+                            " UM" + modeUplink.ToString() +
+                            " DN" + frequencyDownlink.ToString() +
+                            " DM" + modeDownlink.ToString() +
                             " MA4711 RR-0,123456\r\n";
 
 
@@ -164,7 +164,7 @@ namespace SatTrack.RotorInterface
 
                 return true;
             }
-            catch (System.IO.IOException ex)
+            catch (Exception ex) when (ex is System.IO.IOException || ex is System.Net.Sockets.SocketException)
             {
                 System.Console.WriteLine("Could not open port! Exception=" + ex.Message);
                 return false;

@@ -54,19 +54,18 @@ namespace SatTrack.RotorInterface
                 return true;
             }
 
-            // No clamping here; the raw target is recorded, then sent. F1 without a culture uses
-            // the current thread culture for the decimal separator, unlike the en-US formats
-            // elsewhere. Frequencies and modes are sent as 0 in this overload, so azimuth 331.3
-            // and elevation 0 give "SN AZ331.3 EL0.0 UP0 UM0 DN0 DM0 MA4711 RR-0,123456".
+            // No clamping here; the raw target is recorded, then sent, with a decimal point
+            // whatever the culture. Frequencies and modes are sent as 0 in this overload, so
+            // azimuth 331.3 and elevation 0 give "SN AZ331.3 EL0.0 UP0 UM0 DN0 DM0 MA4711 RR-0,123456".
             base.sendPosition(azimuth, elevation);
 
             //SN  << Sat Name >>  AZxxx ELxxx UP<<MHZ uplink>>   UM<<uplink mode>> DN <<Mhz downlink>>   DM << downmlink mode>>   MAxxx- TP engange mode–track period
             //SN PORT33 AZ331.3 EL0.0 UP0 UM0 DN0 DM0 MA141-TP11111
 
             var data = "SN AZ" +
-                       azimuth.ToString("F1") +
+                       azimuth.ToString("F1", CultureInfo.InvariantCulture) +
                        " EL" +
-                       elevation.ToString("F1") +
+                       elevation.ToString("F1", CultureInfo.InvariantCulture) +
                        " UP" +
                        0 +
                        " UM" +
@@ -103,20 +102,20 @@ namespace SatTrack.RotorInterface
             //SN  << Sat Name >>  AZxxx ELxxx UP<<MHZ uplink>>   UM<<uplink mode>> DN <<Mhz downlink>>   DM << downmlink mode>>   MAxxx- TP engange mode–track period
             //SN PORT33 AZ331.3 EL0.0 UP0 UM0 DN0 DM0 MA141-TP11111
 
-            var data = "SN" +
+            var data = "SN " +
                        satName +
                        " AZ" +
-                       azimuth.ToString("F1") +
+                       azimuth.ToString("F1", CultureInfo.InvariantCulture) +
                        " EL" +
-                       elevation.ToString("F1") +
+                       elevation.ToString("F1", CultureInfo.InvariantCulture) +
                        " UP" +
-                       frequencyDownlink +
-                       " UM" +
-                       modeDownlink +
-                       " DN" +
                        frequencyUplink +
-                       " DM" +
+                       " UM" +
                        modeUplink +
+                       " DN" +
+                       frequencyDownlink +
+                       " DM" +
+                       modeDownlink +
                        " MA4711" +
                        " RR-0,123456\r\n";
             return sendData(data);
@@ -124,7 +123,7 @@ namespace SatTrack.RotorInterface
 
         public override bool initCommunication(string ip, int sendPort, int receivePort)
         {
-            // Only IOException is caught. Other failures from UdpEndpoint propagate to the caller.
+            // A port that cannot be opened, such as a receive port in use, returns false.
             try
             {
                 if (isConnectionOpen())
@@ -155,7 +154,7 @@ namespace SatTrack.RotorInterface
 
                 return true;
             }
-            catch (IOException exc)
+            catch (Exception exc) when (exc is IOException || exc is System.Net.Sockets.SocketException)
             {
                 Console.WriteLine("Could not open port! Exception=" + exc.Message);
             }
