@@ -170,7 +170,9 @@ namespace SatTrack.RotorInterface
                     return false;
                 }
 
-                // Creating the client does not connect; thPoll does.
+                // Creating the client does not connect; thPoll does. A client left from a dropped
+                // connection is released first.
+                clientURC?.Dispose();
                 clientURC = new SimpleTcpClient(ip, sendPort);
                 clientURC.Events.Connected += clientURC_Connected;
                 clientURC.Events.Disconnected += clientURC_Disconnected;
