@@ -1,11 +1,13 @@
 using SatTrack.RadioInterface;
 using SatTrack.RotorInterface;
 using System;
+using System.Globalization;
 using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace SatTrack.Tests
@@ -120,17 +122,19 @@ namespace SatTrack.Tests
                     Assert.False(((rotorInterface)Activator.CreateInstance(type)).initCommunication("127.0.0.1", port, ((IPEndPoint)busy.LocalEndPoint).Port));
                 }
                 Assert.True(rotor.initCommunication("127.0.0.1", port, 0));
-                System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
-                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
-                Assert.True(rotor.sendPosition(331.25, 12.5, "DEMOSAT-1", 435800000, 145900000, USB, radioInterface.radioMode.LSB));
-                Assert.True(rotor.sendPosition(332.0, 13.0));
+                // Both overloads send a decimal point under a culture with a decimal comma.
+                CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                // The second target is within the hysteresis and is not sent.
+                bool allSent = rotor.sendPosition(331.25, 12.5, "DEMOSAT-1", 435800000, 145900000, USB, radioInterface.radioMode.LSB) &
+                    rotor.sendPosition(332.0, 13.0) & rotor.sendPosition(20.0, 5.0);
+                Thread.CurrentThread.CurrentCulture = culture;
+                Assert.True(allSent);
                 IPEndPoint from = null;
                 string sent;
                 do sent = Encoding.UTF8.GetString(controller.Receive(ref from));
                 while (sent == "POLL");
                 Assert.Equal("SN DEMOSAT-1 AZ331.3 EL12.5 UP145900000 UMLSB DN435800000 DMUSB MA4711 RR-0,123456\r\n", sent);
-                Assert.True(rotor.sendPosition(20.0, 5.0));
-                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
                 do sent = Encoding.UTF8.GetString(controller.Receive(ref from));
                 while (sent == "POLL");
                 Assert.Equal("SN AZ20.0 EL5.0 UP0 UM0 DN0 DM0 MA4711 RR-0,123456\r\n", sent);

@@ -223,7 +223,7 @@ namespace SatTrack.RotorInterface
                     return false;
                 }
             }
-            // False when the port was not open or Write threw.
+            // Only a write that went out returns true; a closed port or a throwing Write gives false.
             return true;
         }
 

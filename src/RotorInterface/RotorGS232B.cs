@@ -250,7 +250,8 @@ namespace SatTrack.RotorInterface
                 }
             }
 
-            // False when the port was not open or the write failed or timed out (800 ms).
+            // Only a write that went out returns true; a closed port, a failed write or a timeout
+            // (800 ms) gives false.
             return true;
         }
 
