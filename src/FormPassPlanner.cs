@@ -78,12 +78,12 @@ namespace SatTrack
             {
                 // The column count only grows, ending at the largest pass count among the
                 // satellites.
-                if(tlpView.ColumnCount < satellite.futurePasses.Count)
+                if(satellite.futurePasses != null && tlpView.ColumnCount < satellite.futurePasses.Count)
                 {
                     tlpView.ColumnCount = satellite.futurePasses.Count;
                 }
 
-                if (satellite != null && !satellite.isGeoSync)
+                if (satellite != null && satellite.futurePasses != null && !satellite.isGeoSync)
                 {
                     for (int i = 0; i < satellite.futurePasses.Count; i++)
                     {
@@ -94,7 +94,7 @@ namespace SatTrack
                         radarcontrol.Margin = new Padding(left: 1, top: 1, right: 1, bottom: 0);
                         tlpView.Controls.Add(radarcontrol, i, rowNum);
                     }
-                    // Only non-geostationary satellites take a row, so rows have no gaps.
+                    // Only non-geostationary satellites with predictions take a row, so rows have no gaps.
                     rowNum++;
                 }
             }

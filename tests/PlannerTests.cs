@@ -198,11 +198,18 @@ namespace SatTrack.Tests
         }
 
         [Fact]
-        public void LiveRadarOfASatelliteWithoutPredictionsIsBuilt()
+        public void LiveRadarAndPlannerOfASatelliteWithoutPredictionsAreBuilt()
         {
+            TestSupport.Settings();
             var sat = new SatInfo(0) { satellite = satellites[0].satellite };
             using (var radar = new RadarControl(TestSupport.Station, "DEMOSAT-1", "DEMOSAT-1", -1, new PassAlarms(), new List<SatInfo> { sat }))
                 Draw(radar);
+            // The satellite without predictions gets no row; the next one's dials are still built.
+            using (var planner = new FormPassPlanner(TestSupport.Station, "", "", new List<SatInfo> { sat, satellites[1] }, new PassAlarms()))
+            {
+                planner.Show();
+                Assert.Equal(satellites[1].futurePasses.Count, ((TableLayoutPanel)planner.Controls[0]).Controls.Count);
+            }
         }
 
         [Fact]
