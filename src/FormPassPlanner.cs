@@ -94,7 +94,8 @@ namespace SatTrack
                         radarcontrol.Margin = new Padding(left: 1, top: 1, right: 1, bottom: 0);
                         tlpView.Controls.Add(radarcontrol, i, rowNum);
                     }
-                    // Only non-geostationary satellites with predictions take a row, so rows have no gaps.
+                    // Only non-geostationary satellites with predictions take a row, so rows have
+                    // no gaps.
                     rowNum++;
                 }
             }
