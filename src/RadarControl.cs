@@ -260,8 +260,7 @@ namespace SatTrack
             for (int i = 0; i < 7; i++)
             {
                 string str = (i * 15).ToString();
-                SizeF Extent = new SizeF();
-                Extent = g.MeasureString(str, f);
+                SizeF Extent = g.MeasureString(str, f);
                 if (i == 0)
                     Extent.Width = 0;
 
@@ -277,8 +276,7 @@ namespace SatTrack
             for (int i = 1; i < 7; i++)
             {
                 string str = ((6 - i) * 15).ToString();
-                SizeF Extent = new SizeF();
-                Extent = g.MeasureString(str, f);
+                SizeF Extent = g.MeasureString(str, f);
                 // Right-hand labels run from 75 out to 0 at the rim. Doubling the measured width
                 // shifts the final 0 a full width left so it stays inside the circle.
                 if (i == 6)
@@ -307,11 +305,11 @@ namespace SatTrack
             {
                 // Subtracting π/2 rotates the angle so azimuth 0 (north) points up and 90 (east)
                 // points right, matching the N and E labels. Screen Y grows downward.
-                double angle = ((SGPdotNET.Observation.TopocentricObservation)(observation)).Azimuth.Radians - Math.PI / 2;
-                double elevation = ((SGPdotNET.Observation.TopocentricObservation)(observation)).Elevation.Radians;
+                double angle = observation.Azimuth.Radians - Math.PI / 2;
+                double elevation = observation.Elevation.Radians;
                 // Elevation maps linearly to radius: 0° lands on the rim and 90° at the centre.
                 // With radius 200, an elevation of 45° gives r = 100.
-                double r = (radius * (1.0 - ((SGPdotNET.Observation.TopocentricObservation)(observation)).Elevation.Degrees / 90.0));
+                double r = (radius * (1.0 - observation.Elevation.Degrees / 90.0));
                 Point p = new Point((int)(r * Math.Cos(angle)) + center.X, (int)(r * Math.Sin(angle)) + center.Y);
                 points.Add(p);
                 // A lone observation is added twice so the point list passes the Count > 1 check
@@ -345,7 +343,7 @@ namespace SatTrack
                 {
                     if (sat.observation.Elevation.Degrees > 0.0)
                     {
-                        double angle = ((TopocentricObservation)(sat.observation)).Azimuth.Radians - Math.PI / 2;
+                        double angle = sat.observation.Azimuth.Radians - Math.PI / 2;
                         Point p = new Point((int)(radius * Math.Cos(angle)) + center.X, (int)(radius * Math.Sin(angle)) + center.Y);
                         pen.EndCap = LineCap.Round;
                         pen.Width = 1.0f;

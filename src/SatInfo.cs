@@ -225,7 +225,7 @@ namespace SatTrack
                         // The distance from the sub-satellite point to the first boundary point is
                         // the footprint radius. Doubling it gives the diameter, e.g. 2500 km
                         // becomes 5000 km.
-                        Misc.getBearingAndDistance(footprint.ToArray()[0].Latitude.Degrees, footprint.ToArray()[0].Longitude.Degrees, subPoint.Latitude.Degrees, subPoint.Longitude.Degrees, out bearing, out distance_KM);
+                        Misc.getBearingAndDistance(footprint[0].Latitude.Degrees, footprint[0].Longitude.Degrees, subPoint.Latitude.Degrees, subPoint.Longitude.Degrees, out bearing, out distance_KM);
                         diameterFootprint = distance_KM * 2.0;
                     }
                 }
